@@ -7,7 +7,7 @@ namespace mScope.Core
     /// </summary>
     public enum mScopeDollarPercentEnum
     {
-        Dollar = 0,
+        Dollars = 0,
         Percent = 1,
     }
     public enum mScopePriceBaseTypeEnum
@@ -17,11 +17,11 @@ namespace mScope.Core
     }
     public enum mScopeSortTypeEnum
     {
-        PVI = 0,
-        Spread = 1,
+        HighestPVI = 0,
+        BestPayment = 1,
         Vehicle = 2,
-        Payment = 3,
-        MSRP = 4
+        LowestPayment = 3,
+        HighestMSRP = 4
     }
     public enum mScopeReportTypeEnum
     {

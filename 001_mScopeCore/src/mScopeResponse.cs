@@ -97,10 +97,10 @@ namespace mScope.Core
         public enum mScopeLegend
         {
             /// <summary>
-            /// The Unused members keep their numbers reserved so Captive and NonCaptive stay at 1
-            /// and 2.
+            /// None is no legend; the Unused member keeps its number reserved so Captive and
+            /// NonCaptive stay at 1 and 2.
             /// </summary>
-            Unused1 = 0,
+            None = 0,
             Captive = 1,
             NonCaptive = 2,
             Unused2 = 3,

@@ -1,7 +1,7 @@
 using System;
 using System.Data;
 using System.Text;
-using MSIS.SQL;
+using SELRIVEX.SQL;
 
 namespace mScope
 {

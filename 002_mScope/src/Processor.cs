@@ -3,8 +3,8 @@ using mScope.Core;
 using mScope.Process;
 using mScope.Process.Excel;
 using mScope.Process.Reports;
-using MSIS.Communication;
-using MSIS.Communication.Web;
+using SELRIVEX.Communication;
+using SELRIVEX.Communication.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -13,7 +13,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using System.Diagnostics;
 
@@ -71,12 +70,12 @@ namespace mScope
         public static string getReport(Guid processId)
         {
             string result = null;
-            MSIS.SQL.SQLClient sqlClient = @"
+            SELRIVEX.SQL.SQLClient sqlClient = @"
                 select Data from mScopeReport
                 where
                 ProcessId=@processid
             ";
-            sqlClient.ConnectionString = MSIS.SQL.SQLClient.GetConnectionString("Dealership");
+            sqlClient.ConnectionString = SELRIVEX.SQL.SQLClient.GetConnectionString("Dealership");
             sqlClient.addPrm("@processid", processId);
             sqlClient.Execute(reader => {
                 if (!reader.IsDBNull(0))
@@ -416,7 +415,7 @@ namespace mScope
                             {
                                 if (s.desiredValue == 0)
                                 {
-                                    s.desiredValue = t.totalMSRP;
+                                    s.desiredValue = s.totalMSRP;
                                 }
                             }
                         }

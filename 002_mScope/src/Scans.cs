@@ -1,4 +1,4 @@
-using MSIS.Communication.Web;
+using SELRIVEX.Communication.Web;
 using Newtonsoft.Json;
 using System;
 using System.Net;
@@ -10,8 +10,8 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
 using System.Diagnostics;
-using MSIS.Communication;
-using MSIS.Redis;
+using SELRIVEX.Communication;
+using SELRIVEX.Redis;
 
 namespace mScope
 {
@@ -46,7 +46,7 @@ namespace mScope
                 // Read once from config on first use; concurrent first calls may both read it,
                 // which only repeats the lookup.
                 if (_mScanAPIURL == null)
-                    _mScanAPIURL = MSIS.Communication.DefaultConfig.GetConfigValue("mScope.mScanAPIUrlREST");
+                    _mScanAPIURL = SELRIVEX.Communication.DefaultConfig.GetConfigValue("mScope.mScanAPIUrlREST");
                 return _mScanAPIURL;
             }
         }
@@ -55,12 +55,12 @@ namespace mScope
             Exception ex = null;
             logger.Info("getBatch " + mScanAPIURL);
             string resp = null;
-            string subUrl = "?mscopebatch/" + MSIS.Communication.DefaultConfig.GetConfigValue("mScanAPI.PartnerID") + "/" + request.processParams.Account;
+            string subUrl = "?mscopebatch/" + SELRIVEX.Communication.DefaultConfig.GetConfigValue("mScanAPI.PartnerID") + "/" + request.processParams.Account;
              // A throw from the call is logged and swallowed here; an error reported through the
              // out parameter is rethrown below instead.
              try
             {
-                resp = MSIS.Communication.Web.WebClient.Call(mScanAPIURL, subUrl, "POST", Newtonsoft.Json.JsonConvert.SerializeObject(request), out ex);
+                resp = SELRIVEX.Communication.Web.WebClient.Call(mScanAPIURL, subUrl, "POST", Newtonsoft.Json.JsonConvert.SerializeObject(request), out ex);
             }
              catch ( Exception e )
             {
@@ -111,8 +111,8 @@ namespace mScope
                 // Stops early once the batches finish or a break is already flagged.
                 while( !bs.batchComplete && !bs.doBreak && count-- > 0 )
                 {
-                    var t = MSIS.Redis.DLMTaskManager.getTask(processId);
-                    if( t != null && t.state == MSIS.Redis.taskProcess.taskState.canceled  )
+                    var t = SELRIVEX.Redis.DLMTaskManager.getTask(processId);
+                    if( t != null && t.state == SELRIVEX.Redis.taskProcess.taskState.canceled  )
                     {
                         bs.doBreak = true;
                     }

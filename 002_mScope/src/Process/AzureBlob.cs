@@ -7,7 +7,12 @@ namespace mScope.Process
 {
     public static class AzureBlob
     {
-        const string Storage = "DefaultEndpointsProtocol=https;AccountName=<storage-account-name>;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
+        static string Storage => SELRIVEX.Communication.DefaultConfig.GetConfigValue("mScope.StorageConnectionString");
+        /// <summary>
+        /// The configured account's blob endpoint without its scheme, e.g.
+        /// account.blob.core.windows.net.
+        /// </summary>
+        public static string azureAccount => CloudStorageAccount.Parse(Storage).BlobEndpoint.GetComponents(UriComponents.HostAndPort | UriComponents.Path, UriFormat.UriEscaped).TrimEnd('/');
         /// <summary>
         /// Creates the container if needed and keeps it private; an existing container keeps its
         /// current permissions.

@@ -1,4 +1,4 @@
-using MSIS.Communication.Web;
+using SELRIVEX.Communication.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using NLog;

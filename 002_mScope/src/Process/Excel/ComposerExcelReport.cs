@@ -4,11 +4,9 @@ using System.Linq;
 using System.Web;
 
 using Newtonsoft.Json;
-using mScope.Core.Composer;
 using OfficeOpenXml;
 using NLog;
 using System.Data.SqlClient;
-using mScope.Process.Base;
 
 
 namespace mScope.Process.Excel

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using OfficeOpenXml.Table;
 using OfficeOpenXml;
 using NLog;
-using mScope.Process.Base;
 using mScope.Core;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml.Style;

@@ -778,7 +778,7 @@ namespace mScope.Process.Excel
                 {
                     if (legend != mScopeLegend.None)
                     {
-                        ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? StyleNames.ResidualIfExistWithColorGreenStyleDollar.ToString() : StyleNames.ResidualIfExistWithColorYellowStyleDollar.ToString();
+                        ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? StyleNames.ResidualIfExistWithColorGreenStyleDollar.ToString() : StyleNames.ResidualIfExistWithColorYellowStyleDollar.ToString();
                     }
                     else
                     {
@@ -822,7 +822,7 @@ namespace mScope.Process.Excel
             {
                 if (legend != mScopeLegend.None)
                 {
-                    ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? StyleNames.ResidualIfExistWithColorGreenStyleDollar.ToString() : StyleNames.ResidualIfExistWithColorYellowStyleDollar.ToString();
+                    ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? StyleNames.ResidualIfExistWithColorGreenStyleDollar.ToString() : StyleNames.ResidualIfExistWithColorYellowStyleDollar.ToString();
                 }
                 else
                 {
@@ -862,7 +862,7 @@ namespace mScope.Process.Excel
         {
             if (legend != mScopeLegend.None)
             {
-                ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? StyleNames.ResidualIfExistWithColorGreenStyleDollar.ToString() : StyleNames.ResidualIfExistWithColorYellowStyleDollar.ToString();
+                ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? StyleNames.ResidualIfExistWithColorGreenStyleDollar.ToString() : StyleNames.ResidualIfExistWithColorYellowStyleDollar.ToString();
             }
             else
             {
@@ -894,7 +894,7 @@ namespace mScope.Process.Excel
             {
                 if (legend != mScopeLegend.None)
                 {
-                    ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? StyleNames.PercentСentesimalGreenStyle.ToString() : StyleNames.PercentСentesimalYellowStyle.ToString();
+                    ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? StyleNames.PercentСentesimalGreenStyle.ToString() : StyleNames.PercentСentesimalYellowStyle.ToString();
                 }
                 else
                 {
@@ -944,7 +944,7 @@ namespace mScope.Process.Excel
                 {
                     if (legend != mScopeLegend.None)
                     {
-                        ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? StyleNames.RateGreenStyle.ToString() : StyleNames.RateYellowStyle.ToString();
+                        ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? StyleNames.RateGreenStyle.ToString() : StyleNames.RateYellowStyle.ToString();
                     }
                     else
                     {
@@ -955,7 +955,7 @@ namespace mScope.Process.Excel
                 {
                     if (legend != mScopeLegend.None)
                     {
-                        ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? StyleNames.TextAlignmentCenterGreenStyle.ToString() : StyleNames.TextAlignmentCenterYellowStyle.ToString();
+                        ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? StyleNames.TextAlignmentCenterGreenStyle.ToString() : StyleNames.TextAlignmentCenterYellowStyle.ToString();
                     }
                     else
                     {
@@ -1019,7 +1019,7 @@ namespace mScope.Process.Excel
                 {
                     if (legend != mScopeLegend.None)
                     {
-                        ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? gstyle : ystyle;
+                        ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? gstyle : ystyle;
                     }
                     else
                     {
@@ -1032,7 +1032,7 @@ namespace mScope.Process.Excel
                 {
                     if (legend != mScopeLegend.None)
                     {
-                        ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? StyleNames.ResidualIfExistWithColorGreenStyleDollar.ToString() : StyleNames.ResidualIfExistWithColorYellowStyleDollar.ToString();
+                        ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? StyleNames.ResidualIfExistWithColorGreenStyleDollar.ToString() : StyleNames.ResidualIfExistWithColorYellowStyleDollar.ToString();
                     }
                     else
                     {
@@ -1061,7 +1061,7 @@ namespace mScope.Process.Excel
             {
                 if (legend != mScopeLegend.None)
                 {
-                    ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? StyleNames.PVIIfExistGreenStyle.ToString() : StyleNames.PVIIfExistYellowStyle.ToString();
+                    ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? StyleNames.PVIIfExistGreenStyle.ToString() : StyleNames.PVIIfExistYellowStyle.ToString();
                 }
                 else
                 {
@@ -1096,7 +1096,7 @@ namespace mScope.Process.Excel
             {
                 if (legend != mScopeLegend.None)
                 {
-                    ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? StyleNames.RateGreenStyle.ToString() : StyleNames.RateYellowStyle.ToString();
+                    ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? StyleNames.RateGreenStyle.ToString() : StyleNames.RateYellowStyle.ToString();
                 }
                 else
                 {
@@ -1167,7 +1167,7 @@ namespace mScope.Process.Excel
             {
                 if (legend != mScopeLegend.None)
                 {
-                    ews.Cells[row, col].StyleName = legend == mScopeLegend.Green ? StyleNames.RateGreenStyle.ToString() : StyleNames.RateYellowStyle.ToString();
+                    ews.Cells[row, col].StyleName = legend == mScopeLegend.Captive ? StyleNames.RateGreenStyle.ToString() : StyleNames.RateYellowStyle.ToString();
                 }
                 else
                 {

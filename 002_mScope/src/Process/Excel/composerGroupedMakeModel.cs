@@ -33,7 +33,7 @@ namespace mScope.Process.Excel
 
             // Lease is decided once here and passed down. Every other scan mode, finance included,
             // takes the non-lease labels and columns.
-            bool isLease = request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.L;
+            bool isLease = request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Lease;
             logger.Debug($"Execute started");
             // Progress steps only rise, from 50 to 95 out of 100, so the task bar never moves
             // backwards while the workbook is built.
@@ -45,9 +45,6 @@ namespace mScope.Process.Excel
             logger.Debug($"GetData Done");
             logger.Debug($"bestData Done");
 
-            // EPPlus needs a license context before the first ExcelPackage is constructed, so this
-            // must stay ahead of the using block.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (var report = new MemoryStream())
             {
                 // The package writes into the memory stream. Save has to run inside this block,
@@ -179,7 +176,7 @@ namespace mScope.Process.Excel
             // ZIP codes are left-padded to five digits, so 2134 prints as 02134.
             ExcelHelper.AddCustomCell(ews, new List<string> { "ZIP Code: ", request.mScopeRequest.ZIP.ToString().PadLeft(5, '0') }, row++, firstCol);
 
-            ExcelHelper.AddCustomCell(ews, new List<string> { "Scan Mode: ", request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.L ? request.mScopeRequest.scanMode.ToString() : "Finance" }, row++, firstCol);
+            ExcelHelper.AddCustomCell(ews, new List<string> { "Scan Mode: ", request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Lease ? request.mScopeRequest.scanMode.ToString() : "Finance" }, row++, firstCol);
             ExcelHelper.AddCustomCell(ews, new List<string> { "Scan Type: ", ReportDataHelper.GetScanType(request) }, row++, firstCol);
 
             ExcelHelper.AddCustomCell(ews, new List<string> { "Customer Cash: ", ReportDataHelper.GetCustomerCashType(request) }, row++, firstCol);
@@ -190,7 +187,7 @@ namespace mScope.Process.Excel
                 ExcelHelper.AddCustomCell(ews, new List<string> { "Credit Score: ", request.mScopeRequest.Request.creditScore[0].ToString() }, row++, firstCol);
             }
 
-            if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.L)
+            if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Lease)
             {
                 // Only the first annual mileage is shown, with thousands separators, e.g. 12000
                 // becomes 12,000.
@@ -333,7 +330,7 @@ namespace mScope.Process.Excel
                 }
                 // Finance rate limits take the percent sign and 2 decimals, and need both a rate
                 // value and a positive rate ratio.
-                if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.F)
+                if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Finance)
                 {
                     if (request.mScopeRequest.processParams.tgtAcquisition?.lowerPayment?.interestRate != null)
                     {
@@ -672,7 +669,7 @@ namespace mScope.Process.Excel
 
             // The default calc type is S for lease and L otherwise. The lambda below overwrites
             // this variable and shares it across rows.
-            var trackedCalcType = request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.L ?
+            var trackedCalcType = request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Lease ?
                 MarseConstants.CalcTypeEnum.S : MarseConstants.CalcTypeEnum.L;
 
             foreach (var d1 in sortedData)
@@ -690,7 +687,7 @@ namespace mScope.Process.Excel
                 {
                     int col = 1;
 
-                    Func<MarseConstants.CalcTypeEnum> indicatorF = () => item.programInfo?.calcType ?? (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.L ? MarseConstants.CalcTypeEnum.S : MarseConstants.CalcTypeEnum.L);
+                    Func<MarseConstants.CalcTypeEnum> indicatorF = () => item.programInfo?.calcType ?? (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Lease ? MarseConstants.CalcTypeEnum.S : MarseConstants.CalcTypeEnum.L);
 
                     // When a row has no TA result, the captured calc type is updated from that
                     // row's program. When a row has a TA result, it reuses the value left by the
@@ -700,7 +697,7 @@ namespace mScope.Process.Excel
                         if (item.tgtAcquisition == null)
                         {
                             trackedCalcType = item.programInfo?.calcType ??
-                        (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.L ? MarseConstants.CalcTypeEnum.S : MarseConstants.CalcTypeEnum.L);
+                        (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Lease ? MarseConstants.CalcTypeEnum.S : MarseConstants.CalcTypeEnum.L);
                         }
                         return trackedCalcType;
                     };
@@ -712,7 +709,7 @@ namespace mScope.Process.Excel
                     ews.Cells[row, col++].Value = v.modelNumber;
                     ews.Cells[row, col++].Value = v.Description;
                     ExcelHelper.AddCurrency(ews, v, v.MSRP, row, col++);
-                    ExcelHelper.AddText(ews, item.programInfo, item.programInfo?.Lender, row, col++, item.programInfo?.Legend ?? mScopeLegend.c);
+                    ExcelHelper.AddText(ews, item.programInfo, item.programInfo?.Lender, row, col++, item.programInfo?.Legend ?? mScopeLegend.Captive);
                     ExcelHelper.AddCurrency(ews, item.programInfo, item.programInfo?.Payment, row, col++);
 
                     if (tgtAcquisition?.spreadFromComparedWeightedPayment == true)
@@ -750,7 +747,7 @@ namespace mScope.Process.Excel
                         }
                     }
                     ExcelHelper.AddRate(ews, item.programInfo, item.programInfo?.Rate, indicatorF(), row, col++);
-                    if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.L)
+                    if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Lease)
                     {
                         ExcelHelper.AddResidualIfExistWithColor(ews, item.programInfo, item.programInfo?.Residual, row, col++, true);
                     }
@@ -764,7 +761,7 @@ namespace mScope.Process.Excel
                     if (tgtAcquisition != null)
                     {
                         ExcelHelper.AddCurrency(ews, item.tgtAcquisition, item.tgtAcquisition?.targetPayment, row, col++);
-                        // Acquired payments more than 1% away from the target get the C style. For
+                        // Acquired payments more than 1% away from the target are shown red. For
                         // example, with a target of 400 and an acquired payment of 405, the gap of
                         // 5 exceeds 4, so the cell is flagged. A missing value on either side
                         // counts as within range.
@@ -772,14 +769,14 @@ namespace mScope.Process.Excel
                             Math.Abs((double)item.tgtAcquisition.targetPayment - (double)item.tgtAcquisition.acquiredPayment) > ((double)item.tgtAcquisition.targetPayment * 0.01)
                             : false;
                         ExcelHelper.AddCurrency(ews, item.tgtAcquisition, item.tgtAcquisition?.acquiredPayment, row, col++,
-                            greaterThanOnePercentDiff ? StyleNames.C : StyleNames.I);
+                            greaterThanOnePercentDiff ? StyleNames.DollarRedStyle : StyleNames.DollarWhiteStyle);
                         ExcelHelper.AddCurrency(ews, item.tgtAcquisition, item.tgtAcquisition?.Spread, row, col++);
                         if (tgtAcquisition?.lowerPayment?.ratePercentInRoll > 0 ||
                             tgtAcquisition?.higherPayment?.ratePercentInRoll > 0)
                         {
                             ExcelHelper.AddRate(ews, item.tgtAcquisition, item.tgtAcquisition?.Rate, trackedIndicatorF(), row, col++);
                         }
-                        if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.L)
+                        if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Lease)
                         {
                             if (tgtAcquisition?.lowerPayment?.rvPercentInRoll > 0 ||
                                 tgtAcquisition?.higherPayment?.rvPercentInRoll > 0)
@@ -810,7 +807,7 @@ namespace mScope.Process.Excel
                         {
                             ExcelHelper.AddRate(ews, item.tgtAcquisition, item.tgtAcquisition?.rateChange, trackedIndicatorF(), row, col++);
                         }
-                        if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.L)
+                        if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Lease)
                         {
                             if (tgtAcquisition?.lowerPayment?.rvPercentInRoll > 0 ||
                                 tgtAcquisition?.higherPayment?.rvPercentInRoll > 0)
@@ -835,7 +832,7 @@ namespace mScope.Process.Excel
                             ExcelHelper.AddCurrency(ews, item.tgtAcquisition, item.tgtAcquisition?.acquisitionFeeChange, row, col++);                            
                         }
                         ExcelHelper.AddCurrency(ews, item.tgtAcquisition, item.tgtAcquisition?.yieldChange, row, col++);
-                        if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.L)
+                        if (request.mScopeRequest.scanMode == MarseConstants.ScanModeEnum.Lease)
                         {
                             if (tgtAcquisition?.lowerPayment?.rvPercentInRoll > 0 ||
                                 tgtAcquisition?.higherPayment?.rvPercentInRoll > 0)

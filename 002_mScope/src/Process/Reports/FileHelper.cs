@@ -1,4 +1,4 @@
-using MSIS.Communication.Web;
+using SELRIVEX.Communication.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using NLog;
@@ -7,9 +7,9 @@ using System.IO;
 
 namespace mScope.Process.Reports
 {
-    public class FileHelper
+    public static class FileHelper
     {
-        public static string MakeValidFileName( string fileName)
+        public static string MakeValidFileName(this string fileName)
         {
             // Removes every character not allowed in file names, so "a/b:c" becomes "abc" on
             // Windows.

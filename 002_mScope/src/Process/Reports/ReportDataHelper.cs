@@ -74,10 +74,9 @@ namespace mScope.Process.Reports
                     case mScopeSortTypeEnum.BestPayment: ret = ret?.OrderBy(t => (!isReportWeighted ? t?.Spread : t?.weightedSpread) )?.ToList() ?? new List<mScopeVehicleResponse>(); break;
                     case mScopeSortTypeEnum.HighestPVI: ret = ret?.OrderByDescending(t => t?.programInfo.PVI ?? 0)?.ToList(); break;
                     case mScopeSortTypeEnum.LowestPayment: ret = ret?.OrderBy(t =>(!isReportWeighted ? t?.programInfo?.Payment : t?.comparedWeightedPayment) ?? 0)?.ToList(); break;
-                    // Despite the HighestMSRP name this orders ascending by MSRP, looked up by id
-                    // in vehicleData. Results with no matching vehicle get a null key and come
-                    // first.
-                    case mScopeSortTypeEnum.HighestMSRP: ret = ret?.OrderBy(t => vehicleData?.FirstOrDefault(x => x.id == t?.id)?.MSRP)?.ToList(); break;
+                    // Orders descending by MSRP, looked up by id in vehicleData. Results with no
+                    // matching vehicle get a null key and come last.
+                    case mScopeSortTypeEnum.HighestMSRP: ret = ret?.OrderByDescending(t => vehicleData?.FirstOrDefault(x => x.id == t?.id)?.MSRP)?.ToList(); break;
                 }
             }
             return ret;
@@ -96,8 +95,8 @@ namespace mScope.Process.Reports
                     case mScopeSortTypeEnum.BestPayment: ret = ret?.OrderBy(t => t?.weightedSpread)?.ToList() ?? new List<ReportData>(); break;
                     case mScopeSortTypeEnum.HighestPVI: ret = ret?.OrderByDescending(t => t?.programInfo.PVI ?? 0)?.ToList(); break;
                     case mScopeSortTypeEnum.LowestPayment: ret = ret?.OrderBy(t => t?.programInfo?.Payment ?? 0)?.ToList(); break;
-                    // Unlike the vehicle-response overload, this orders descending, and rows with
-                    // a null vehicle go last.
+                    // As in the vehicle-response overload, this orders descending, and rows with a
+                    // null vehicle go last.
                     case mScopeSortTypeEnum.HighestMSRP: ret = ret?.OrderByDescending(t => t?.Vehicle?.MSRP)?.ToList(); break;
                 }
             }
