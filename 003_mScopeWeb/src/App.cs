@@ -317,13 +317,7 @@ namespace mScope.Web
                 if (!res.Success || res.Term == null)
                     return OwinContext.Error(ctx, 500, $"Request cannot be processed");
 
-                mScopeReportRequest repRequest = new mScopeReportRequest
-                {
-                    mScopeRequest = request,
-                    mScopeData = res,
-                    processId = Guid.NewGuid(),
-                    reportType = mScopeReportTypeEnum.excel
-                };
+                mScopeReportRequest repRequest = Processor.GetmScopeReportRequest(Guid.NewGuid(), mScopeReportTypeEnum.Excel, request, res);
                 repRequest.mScopeRequest.processParams.reportName = "Test";
 
                 mScopeReportResponseItem result = Processor.buildOneReport(repRequest);
