@@ -30,7 +30,6 @@ namespace Microsoft.Owin
 {
     public interface IOwinRequest
     {
-        string Method { get; }
         string Path { get; }
         Stream Body { get; }
     }
@@ -59,7 +58,6 @@ namespace Microsoft.Owin
 
         public IOwinRequest Request => this;
         public IOwinResponse Response => this;
-        public string Method => context.Request.HttpMethod;
         public string Path => context.Request.Url.AbsolutePath;
         Stream IOwinRequest.Body => context.Request.InputStream;
         Stream IOwinResponse.Body => context.Response.OutputStream;
