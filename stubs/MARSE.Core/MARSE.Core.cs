@@ -62,6 +62,10 @@ namespace MARSE.Core
         public int[] creditScore { get; set; }
         public MarseRequestLease Lease { get; set; }
         public MarseRequestVehicle Vehicle { get; set; }
+        /// <summary>
+        /// The terms, in months, to price.
+        /// </summary>
+        public int[] Term { get; set; }
     }
 
     public class UsedVehicleValue
@@ -162,7 +166,8 @@ namespace MARSE.Core
                 callTimeStampLocalTimeZone = src.callTimeStampLocalTimeZone,
                 creditScore = src.creditScore?.ToArray(),
                 Lease = src.Lease == null ? null : new MarseRequestLease() { annualMileage = src.Lease.annualMileage?.ToArray() },
-                Vehicle = vehicle
+                Vehicle = vehicle,
+                Term = src.Term?.ToArray()
             };
         }
     }

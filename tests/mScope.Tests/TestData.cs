@@ -2,8 +2,13 @@ using MARSE.Core;
 using mScope.Core;
 using mScope.Core.Response;
 using Mono.Data.Sqlite;
+using Newtonsoft.Json.Linq;
+using SELRIVEX.Communication;
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,6 +22,29 @@ namespace mScope.Tests
     public static class TestData
     {
         public const string DbFile = "mscope-test.db";
+        static readonly HttpClient client = new HttpClient();
+        static HttpListener pricingService;
+
+        /// <summary>
+        /// The pricing stand-in on the test config's mScope.mScanAPIUrlREST, unless it already runs.
+        /// </summary>
+        public static void StartPricingService()
+        {
+            if (pricingService == null)
+                pricingService = mScanAPI.PricingService.Start(DefaultConfig.GetConfigValue("mScope.mScanAPIUrlREST"));
+        }
+
+        public static void StopPricingService()
+        {
+            pricingService.Close();
+            pricingService = null;
+        }
+
+        public static Tuple<HttpStatusCode, string> Post(string url, string body)
+        {
+            var response = client.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/json")).Result;
+            return Tuple.Create(response.StatusCode, response.Content.ReadAsStringAsync().Result);
+        }
 
         public static void CreateDatabase()
         {
@@ -76,17 +104,22 @@ namespace mScope.Tests
             };
         }
 
+        public static mScopeRequestVehicle RequestVehicle(int id, int year, string make, string model, string description, double msrp, params mScopeRequestVehicle[] compareTo)
+        {
+            return new mScopeRequestVehicle { id = id, itemId = id, Year = year, Make = make, Model = model, Description = description, MSCode = "MS" + id, modelNumber = "M" + id, totalMSRP = msrp, Cash = msrp / 10, compareTo = compareTo.Length == 0 ? null : compareTo };
+        }
+
         public static mScopeRequest Request(MarseConstants.ScanModeEnum scanMode)
         {
             return new mScopeRequest
             {
                 ZIP = 2134,
                 scanMode = scanMode,
-                Request = new MarseRequest { callTimeStampLocalTimeZone = new DateTime(2026, 12, 1, 10, 0, 0), creditScore = new[] { 720 }, Lease = new MarseRequestLease { annualMileage = new[] { 12000 } } },
+                Request = new MarseRequest { callTimeStampLocalTimeZone = new DateTime(2026, 12, 1, 10, 0, 0), creditScore = new[] { 720 }, Lease = new MarseRequestLease { annualMileage = new[] { 12000 } }, Term = new[] { 36, 24 } },
+                mScanAPIRequest = JObject.Parse("{ creditScore: 720, annualMileage: 12000, Term: [36, 24] }"),
                 trackLender = new mScopeLender { Lender = new[] { "Honda Financial", "Ally" } },
                 compareLender = new mScopeLender { Lender = new[] { "Chase" }, includeCaptive = true },
-                trackVehicle = new[] { new mScopeRequestVehicle { id = 1, itemId = 1, Make = "Honda", totalMSRP = 30000, Cash = 3000,
-                    compareTo = new[] { new mScopeRequestVehicle { id = 2, itemId = 1, totalMSRP = 31000 } } } },
+                trackVehicle = new[] { RequestVehicle(1, 2024, "Honda", "Accord", "Accord LX", 30000, RequestVehicle(2, 2024, "Toyota", "Camry", "Camry LE", 31000), RequestVehicle(3, 2023, "Nissan", "Altima", "Altima SV", 28000)) },
                 processParams = new mScopeParameters { dealerId = 7, templateId = 3, Account = "1234", reportName = "Weekly scan", User = "tester", vehicleSetName = "Sedans", sortBy = mScopeSortTypeEnum.BestPayment, customerCash = 1500, desiredAdjustment = -250 }
             };
         }

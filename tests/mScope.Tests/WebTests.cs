@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using SELRIVEX.Communication;
 using SELRIVEX.Redis;
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -17,7 +18,7 @@ namespace mScope.Tests
 {
     /// <summary>
     /// The routes, through the stand-in host running App's pipeline on the test config's
-    /// mScope.UrlREST (the scan and report workers are off there).
+    /// mScope.UrlREST (the scan and report workers are off there), priced by the pricing stand-in.
     /// </summary>
     public class WebTests
     {
@@ -31,6 +32,7 @@ namespace mScope.Tests
 
         public WebTests()
         {
+            TestData.StartPricingService();
             TestData.CreateDatabase();
             Tuple<mScopeProcess, mScopeRequest> scan;
             while (mScopeAPIQueue.customerScanQueue.TryDequeue(out scan) || mScopeAPIQueue.internalScanQueue.TryDequeue(out scan)) { }
@@ -38,8 +40,7 @@ namespace mScope.Tests
 
         static Tuple<HttpStatusCode, string> Post(string path, string body)
         {
-            var response = client.PostAsync(Url + path, new StringContent(body, Encoding.UTF8, "application/json")).Result;
-            return Tuple.Create(response.StatusCode, response.Content.ReadAsStringAsync().Result);
+            return TestData.Post(Url + path, body);
         }
 
         static mScopeRequest Request(string account)
@@ -140,6 +141,74 @@ namespace mScope.Tests
             Assert.Equal("r.xlsx", saved.Item[0].reportName);
             Assert.Equal("Weekly scan", TestData.Run("select Name from mScopeReport where DealershipId = 7 and CompetitiveVehicleSetId is null"));
             Assert.Null(runmScopeProcess.getReport(Guid.NewGuid()));
+        }
+
+        [Fact]
+        public void RunmScopeDebugPricesTheTrackedFormAndTheVehicleArrayForm()
+        {
+            var tracked = JsonConvert.DeserializeObject<mScopeResponse>(Post("/runmscopedebug", JsonConvert.SerializeObject(Request("1234"))).Item2);
+
+            Assert.True(tracked.Success);
+            Assert.Equal(new[] { 36, 24 }, tracked.Term.Select(t => t.Term));
+            var item = tracked.Term[0].Item.Single();
+            Assert.Contains(item.programInfo.Lender, new[] { "Honda Financial", "Ally" });
+            Assert.Equal(item.compareTo[0].programInfo.Payment - item.programInfo.Payment, item.compareTo[0].Spread.Value, 2);
+
+            var request = Request("1234");
+            request.trackVehicle = null;
+            request.Vehicle = JArray.Parse("[{ id: 5, Year: 2025, Make: 'Ford', Model: 'Escape', totalMSRP: 31000 }, { id: 6, Year: 2025, Make: 'Honda', Model: 'CR-V', totalMSRP: 33500 }, { id: 7, Year: 2024, Make: 'Toyota', Model: 'RAV4', totalMSRP: 32000 }]");
+            var array = JsonConvert.DeserializeObject<mScopeResponse>(Post("/runmscopedebug", JsonConvert.SerializeObject(request)).Item2);
+
+            Assert.Equal(5, array.Term[0].Item.Single().id);
+            Assert.Equal(new[] { 6, 7 }, array.Term[0].Item[0].compareTo.Select(c => c.id));
+            Assert.Equal(new[] { 5, 6, 7 }, array.Vehicle.Select(v => v.id).OrderBy(id => id));
+        }
+
+        [Fact]
+        public void RunmScopeDebugAnswersTheErrorCodeWhenThePricingServiceCannotBeReached()
+        {
+            TestData.StopPricingService();
+            try
+            {
+                var answer = Post("/runmscopedebug", JsonConvert.SerializeObject(Request("1234")));
+
+                Assert.Equal(HttpStatusCode.InternalServerError, answer.Item1);
+                Assert.Equal($"Error Code: {TestData.Run("select ERROR_ID from ERROR_LOG where DEALERSHIP_ID = 7")}", answer.Item2);
+            }
+            finally
+            {
+                TestData.StartPricingService();
+            }
+        }
+
+        [Fact]
+        public void RunOneReportAnswersTheScannedReportItem()
+        {
+            var answer = Post("/runonereport", JsonConvert.SerializeObject(Request("1234")));
+
+            Assert.Equal(HttpStatusCode.OK, answer.Item1);
+            var item = JsonConvert.DeserializeObject<mScopeReportResponseItem>(answer.Item2);
+            Assert.StartsWith("Test_", item.reportName);
+            Assert.Contains("/1234/excelzip/xlsxzip_", item.reportUri);
+        }
+
+        [Fact]
+        public void RunmScopeScanRanksTheTrackedLendersPerTermWithTheirSpread()
+        {
+            var request = new mScopeRunScanRequest
+            {
+                targetPayment = 400,
+                trackLender = new mScopeLender { Lender = new[] { "Ally", "Chase" } },
+                processParams = new mScopeParameters { Account = "1234" },
+                Request = JObject.Parse("{ creditScore: 720, Term: 36, Vehicle: { Make: 'Honda', totalMSRP: 30000 } }")
+            };
+
+            var scan = JsonConvert.DeserializeObject<mScopeRunScanResponse>(Post("/runmscopescan", JsonConvert.SerializeObject(request)).Item2);
+
+            var programs = scan.Term.Single(t => t.Term == 36).Program;
+            Assert.Equal(new[] { 1, 2 }, programs.Select(p => p.Rank));
+            Assert.True(programs[0].Payment <= programs[1].Payment);
+            Assert.Equal(programs[1].Payment - 400, programs[1].Spread, 2);
         }
 
         [Fact]
