@@ -88,6 +88,21 @@ namespace mScope.Tests
         }
 
         [Fact]
+        public void BlobsUploadFromAFileAndAStringAndAreFoundByTheirUri()
+        {
+            File.WriteAllText("upload.txt", "from a file");
+
+            var fileUri = AzureBlob.Upload("upload.txt", "Tests/Upload.TXT", "Blob-Tests");
+            var textUri = AzureBlob.uploadString("from a string", "tests/text.txt", "blob-tests");
+
+            Assert.EndsWith("/blob-tests/tests/upload.txt", fileUri);
+            Assert.Equal("from a file", TestData.Blob("blob-tests", "tests/upload.txt").DownloadText());
+            Assert.Equal("from a string", TestData.Blob("blob-tests", "tests/text.txt").DownloadText());
+            Assert.True(AzureBlob.blobExists(textUri));
+            Assert.False(AzureBlob.blobExists(textUri.Replace("text.txt", "missing.txt")));
+        }
+
+        [Fact]
         public void ZipHoldsOneNamedEntry()
         {
             foreach (var zip in new[] { Compressor.ZIP("{\"a\":1}", "data.json"), Compressor.ZIP(new byte[] { (byte)'{', (byte)'"', (byte)'a', (byte)'"', (byte)':', (byte)'1', (byte)'}' }, "data.json") })

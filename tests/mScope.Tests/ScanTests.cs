@@ -1,10 +1,13 @@
 using MARSE.Core;
 using mScope.Core;
+using mScope.Process;
 using mScope.Web;
 using Newtonsoft.Json;
+using OfficeOpenXml;
 using SELRIVEX.Redis;
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
@@ -14,18 +17,20 @@ namespace mScope.Tests
 {
     /// <summary>
     /// Scans priced by the pricing stand-in: directly, and queued in the program itself
-    /// (mScope.Web.exe run in its own application domain with program.config).
+    /// (mScope.Web.exe run in its own application domain with program.config), whose report
+    /// worker builds the reports and uploads them to Azurite.
     /// </summary>
     public class ScanTests
     {
         const string ProgramUrl = "http://127.0.0.1:5280";
+        static readonly AppDomain program;
 
         static ScanTests()
         {
             TestData.StartPricingService();
             string folder = AppDomain.CurrentDomain.BaseDirectory;
-            var domain = AppDomain.CreateDomain("mScope.Web", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = Path.Combine(folder, "program.config") });
-            new Thread(() => domain.ExecuteAssembly(Path.Combine(folder, "mScope.Web.exe"))) { IsBackground = true }.Start();
+            program = AppDomain.CreateDomain("mScope.Web", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = Path.Combine(folder, "program.config") });
+            new Thread(() => program.ExecuteAssembly(Path.Combine(folder, "mScope.Web.exe"))) { IsBackground = true }.Start();
         }
 
         public ScanTests()
@@ -78,23 +83,95 @@ namespace mScope.Tests
             Assert.Equal(MarseConstants.LegacyMarketEnum.Northeast, response.Market);
         }
 
-        [Fact]
-        public void QueuedScanIsPricedAndWaitsInDequeueReport()
+        /// <summary>
+        /// Posts the request to the program's /runmscope (retrying while it starts) and writes the
+        /// history row the dealer portal keeps for the process id.
+        /// </summary>
+        static Guid Queue(mScopeRequest request)
         {
-            var request = TestData.Request(MarseConstants.ScanModeEnum.Lease);
-            request.Request = null;
             mScopeProcess process = null;
             for (int i = 0; i < 50 && process == null; i++, Thread.Sleep(200))
                 try { process = JsonConvert.DeserializeObject<mScopeProcess>(TestData.Post(ProgramUrl + "/runmscope", JsonConvert.SerializeObject(request)).Item2); }
                 catch (AggregateException) { }
+            TestData.Run("insert into MSCOPE_REPORT_HISTORY (PROCESS_ID, DEALERSHIP_ID) values (@id, 7)", "@id", process.processId);
+            return process.processId;
+        }
 
-            Tuple<Guid, mScopeRequest, mScopeResponse> queued = null;
-            for (int i = 0; i < 40 && queued == null; i++, Thread.Sleep(500))
-                queued = JsonConvert.DeserializeObject<Tuple<Guid, mScopeRequest, mScopeResponse>>(TestData.Post(ProgramUrl + "/dequeuereport", "").Item2);
+        /// <summary>
+        /// Waits for the program's task to finish and gives its state and its message or error.
+        /// </summary>
+        static Tuple<taskProcess.taskState, string> Finished(Guid processId)
+        {
+            program.SetData("processId", processId);
+            for (int i = 0; i < 60; i++, Thread.Sleep(500))
+            {
+                program.DoCallBack(InProgram.ReadTask);
+                var state = (taskProcess.taskState)program.GetData("state");
+                if (state == taskProcess.taskState.Completed || state == taskProcess.taskState.Failed)
+                    return Tuple.Create(state, (string)program.GetData("text"));
+            }
+            throw new TimeoutException(processId.ToString());
+        }
 
-            Assert.Equal(process.processId, queued.Item1);
-            Assert.Equal(720, queued.Item2.Request.creditScore.Single());
-            Assert.Equal(new[] { 36, 24 }, queued.Item3.Term.Select(t => t.Term).OrderByDescending(t => t));
+        /// <summary>
+        /// Runs in the program's domain (outside ScanTests, whose type initializer starts the program).
+        /// </summary>
+        static class InProgram
+        {
+            public static void ReadTask()
+            {
+                var task = DLMTaskManager.getTask((Guid)AppDomain.CurrentDomain.GetData("processId"));
+                AppDomain.CurrentDomain.SetData("state", task.state);
+                AppDomain.CurrentDomain.SetData("text", task.state == taskProcess.taskState.Failed ? task.error : task.message);
+            }
+        }
+
+        [Fact]
+        public void QueuedLeaseReportIsBuiltUploadedSavedAndBilled()
+        {
+            var request = TestData.Request(MarseConstants.ScanModeEnum.Lease);
+            request.processParams.generateJSON = true;
+
+            var processId = Queue(request);
+
+            Assert.Equal(Tuple.Create(taskProcess.taskState.Completed, "Done"), Finished(processId));
+            Assert.Equal(true, TestData.Run("select BILLABLE from MSCOPE_REPORT_HISTORY where PROCESS_ID = @id", "@id", processId));
+            var report = JsonConvert.DeserializeObject<mScopeReportResponse>(runmScopeProcess.getReport(processId));
+            Assert.True(AzureBlob.blobExists(report.rawjsonUri));
+            var zip = new MemoryStream();
+            TestData.Blob("1234", "excelzip/" + report.Item.Single().blobName.ToLower()).DownloadToStream(zip);
+            var workbook = new MemoryStream();
+            new ZipArchive(zip).Entries.Single(e => e.FullName == report.Item[0].reportName).Open().CopyTo(workbook);
+            using (var excel = new ExcelPackage(workbook))
+            {
+                Assert.Equal(new[] { "Report Info", "24", "36" }, excel.Workbook.Worksheets.Select(w => w.Name));
+                Assert.Single(excel.Workbook.Worksheets["Report Info"].Drawings);
+            }
+        }
+
+        [Fact]
+        public void QueuedFinanceRequestIsCompletedAndBilledWithoutAReport()
+        {
+            var processId = Queue(TestData.Request(MarseConstants.ScanModeEnum.Finance));
+
+            Assert.Equal(Tuple.Create(taskProcess.taskState.Completed, "Done"), Finished(processId));
+            Assert.Equal(true, TestData.Run("select BILLABLE from MSCOPE_REPORT_HISTORY where PROCESS_ID = @id", "@id", processId));
+            Assert.Null(runmScopeProcess.getReport(processId));
+        }
+
+        [Fact]
+        public void FailedReportBuildFailsItsTaskWithTheErrorCodeAndTheWorkerGoesOn()
+        {
+            var broken = TestData.Request(MarseConstants.ScanModeEnum.Lease);
+            broken.trackVehicle[0].MSCode = null;
+
+            var brokenId = Queue(broken);
+            var nextId = Queue(TestData.Request(MarseConstants.ScanModeEnum.Finance));
+
+            var failed = Finished(brokenId);
+            Assert.Equal(Tuple.Create(taskProcess.taskState.Failed, $"Error Code: {TestData.Run("select ERROR_ID from ERROR_LOG where CLASS = 'System.AggregateException'")}"), failed);
+            Assert.Equal(false, TestData.Run("select BILLABLE from MSCOPE_REPORT_HISTORY where PROCESS_ID = @id", "@id", brokenId));
+            Assert.Equal(taskProcess.taskState.Completed, Finished(nextId).Item1);
         }
     }
 }

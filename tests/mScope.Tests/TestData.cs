@@ -1,4 +1,6 @@
 using MARSE.Core;
+using Microsoft.Azure.Storage;
+using Microsoft.Azure.Storage.Blob;
 using mScope.Core;
 using mScope.Core.Response;
 using Mono.Data.Sqlite;
@@ -44,6 +46,14 @@ namespace mScope.Tests
         {
             var response = client.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/json")).Result;
             return Tuple.Create(response.StatusCode, response.Content.ReadAsStringAsync().Result);
+        }
+
+        /// <summary>
+        /// A blob in the test config's storage account (Azurite, started by .ci/run).
+        /// </summary>
+        public static CloudBlockBlob Blob(string container, string path)
+        {
+            return CloudStorageAccount.Parse(DefaultConfig.GetConfigValue("mScope.StorageConnectionString")).CreateCloudBlobClient().GetContainerReference(container).GetBlockBlobReference(path);
         }
 
         public static void CreateDatabase()

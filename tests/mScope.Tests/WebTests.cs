@@ -190,6 +190,10 @@ namespace mScope.Tests
             var item = JsonConvert.DeserializeObject<mScopeReportResponseItem>(answer.Item2);
             Assert.StartsWith("Test_", item.reportName);
             Assert.Contains("/1234/excelzip/xlsxzip_", item.reportUri);
+            var blob = TestData.Blob("1234", "excelzip/" + item.blobName.ToLower());
+            for (int i = 0; i < 20 && !blob.Exists(); i++)
+                System.Threading.Thread.Sleep(250);
+            Assert.True(blob.Exists());
         }
 
         [Fact]
