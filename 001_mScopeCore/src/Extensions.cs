@@ -42,13 +42,21 @@ namespace mScope.Core
                 trackVehicle = src.trackVehicle?.Select(f =>
                 {
                     // The base vehicle fields are copied by the shared helper; the three
-                    // mScope-specific fields are copied below. compareTo is not copied, so copies
-                    // always have it null.
+                    // mScope-specific fields are copied below, for the compareTo vehicles too.
                     var v = new mScopeRequestVehicle();
                     MarseRequestVehicleDeepCopy.deepCopy(f, v);
                     v.itemId = f.itemId;
                     v.Cash = f.Cash;
                     v.desiredValue = f.desiredValue;
+                    v.compareTo = f.compareTo?.Select(c =>
+                    {
+                        var cv = new mScopeRequestVehicle();
+                        MarseRequestVehicleDeepCopy.deepCopy(c, cv);
+                        cv.itemId = c.itemId;
+                        cv.Cash = c.Cash;
+                        cv.desiredValue = c.desiredValue;
+                        return cv;
+                    }).ToArray();
                     return v;
                 }).ToArray(),
                 trackLender = src.trackLender == null ? null : new mScopeLender()

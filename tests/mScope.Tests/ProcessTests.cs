@@ -67,6 +67,7 @@ namespace mScope.Tests
             var copy = source.deepCopy();
             copy.trackVehicle[0].Equipment[0].Price = 1;
             copy.trackVehicle[0].Make = "Kia";
+            copy.trackVehicle[0].compareTo[0].Make = "Kia";
             copy.trackLender.Lender[0] = "Other";
             copy.Request.Vehicle.usedValue[0].Value = 1;
             copy.Request.creditScore[0] = 1;
@@ -76,7 +77,9 @@ namespace mScope.Tests
             Assert.Equal(900, source.trackVehicle[0].Equipment[0].Price);
             Assert.Equal("Honda", source.trackVehicle[0].Make);
             Assert.Equal(30000, copy.trackVehicle[0].totalMSRP);
-            Assert.Null(copy.trackVehicle[0].compareTo);
+            Assert.Equal(new[] { 2, 3 }, copy.trackVehicle[0].compareTo.Select(c => c.id));
+            Assert.Equal(3100, copy.trackVehicle[0].compareTo[0].Cash);
+            Assert.Equal("Toyota", source.trackVehicle[0].compareTo[0].Make);
             Assert.Equal("Honda Financial", source.trackLender.Lender[0]);
             Assert.Equal(9000, source.Request.Vehicle.usedValue[0].Value);
             Assert.Equal("Honda", copy.Request.Vehicle.Make);
