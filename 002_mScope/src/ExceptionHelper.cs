@@ -46,8 +46,8 @@ namespace mScope
 
         public static string handleException(this Exception e, int dealershipId = 0, string app = "mScope", bool includeStack = true)
         {
-            // The stored stack text is always built with the stack included, whatever includeStack
-            // says.
+            // The stored stack text is always built with the stack included; includeStack only
+            // decides whether the details returned in place of an error code carry it.
             string exceptionMessage = unwindException(e, true);
             if (string.IsNullOrEmpty(exceptionMessage))
             {
@@ -81,11 +81,11 @@ namespace mScope
                 {
                     return ($"Error Code: {errorid}");
                 }
-                return exceptionMessage;
+                return unwindException(e, includeStack);
             }
             catch (Exception ex)
             {
-                return exceptionMessage;
+                return unwindException(e, includeStack);
             }
         }
     }

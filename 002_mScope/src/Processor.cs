@@ -351,7 +351,7 @@ namespace mScope
                 case mScope.Core.mScopeReportTypeEnum.Excel:
                     // Compression and upload run on their own task. Unless runSync is set, the
                     // caller gets the item back before the blob exists, and any failure there is
-                    // only logged.
+                    // only logged; with runSync a failure is logged and thrown to the caller.
                     var t = new Task(() =>
                     {
                         try
@@ -366,6 +366,7 @@ namespace mScope
                         } catch (Exception e)
                         {
                             logger.Error(e);
+                            throw;
                         }
                     });
                     t.Start();
@@ -397,7 +398,7 @@ namespace mScope
             try
             {
                 rq.Request = convertmScanAPIRequestToMARSE(rq);
-                if (rq.trackVehicle != null)
+                if (rq.trackVehicle != null && rq.trackVehicle.Length > 0)
                 {
                     //assume that no upsells (applyLineItems = false)
                     //Update desired value if the desired value was zero.

@@ -56,8 +56,8 @@ namespace mScope
             logger.Info("getBatch " + mScanAPIURL);
             string resp = null;
             string subUrl = "?mscopebatch/" + SELRIVEX.Communication.DefaultConfig.GetConfigValue("mScanAPI.PartnerID") + "/" + request.processParams.Account;
-             // A throw from the call is logged and swallowed here; an error reported through the
-             // out parameter is rethrown below instead.
+             // A throw from the call is logged and rethrown here; an error reported through the
+             // out parameter is rethrown below.
              try
             {
                 resp = SELRIVEX.Communication.Web.WebClient.Call(mScanAPIURL, subUrl, "POST", Newtonsoft.Json.JsonConvert.SerializeObject(request), out ex);
@@ -65,6 +65,7 @@ namespace mScope
              catch ( Exception e )
             {
                 LogRequest( mScanAPIURL + subUrl, Newtonsoft.Json.JsonConvert.SerializeObject(request), (ex != null ? ex.Message : null) + " - " + e.Message);
+                throw;
             }
 
 
@@ -145,78 +146,60 @@ namespace mScope
             Stopwatch sw = new Stopwatch();
             sw.Start();
             
-            Parallel.ForEach(batches, new ParallelOptions() { MaxDegreeOfParallelism = cores }, (_batcharray, batchstate, batchindex) =>
+            try
             {
-                // Each batch needs its own request copy, because parallel batches setting
-                // trackVehicle on a shared request would overwrite each other.
-                var reqBatch = mScopeRequestDeepCopy.deepCopy(rq);
-                reqBatch.trackVehicle = _batcharray;
-                var batch = getBatch(reqBatch);
-                if (batch == null)
-                    return;
-                // Atomic because batches finish concurrently; the total is doubled since this
-                // stage reports only the first half of the progress range.
-                var cur = Interlocked.Add(ref currentiteration, _batcharray.Length);
-                actionProgress?.Invoke( cur, totaliterations*2, "Progress (Calculating)" );
-
-                // Vehicles are merged first because the sorts below look up year, make, model and
-                // description in result.Vehicle.
-                composeVehicleData( result, batch );
-                // Everything that reads or replaces the result's arrays runs under this lock, the
-                // same one composeVehicleData takes.
-                lock (result)
+                Parallel.ForEach(batches, new ParallelOptions() { MaxDegreeOfParallelism = cores }, (_batcharray, batchstate, batchindex) =>
                 {
-                    if (batch.Market != null)
+                    // Each batch needs its own request copy, because parallel batches setting
+                    // trackVehicle on a shared request would overwrite each other.
+                    var reqBatch = mScopeRequestDeepCopy.deepCopy(rq);
+                    reqBatch.trackVehicle = _batcharray;
+                    var batch = getBatch(reqBatch);
+                    if (batch == null)
+                        return;
+                    // Atomic because batches finish concurrently; the total is doubled since this
+                    // stage reports only the first half of the progress range.
+                    var cur = Interlocked.Add(ref currentiteration, _batcharray.Length);
+                    actionProgress?.Invoke( cur, totaliterations*2, "Progress (Calculating)" );
+
+                    // Vehicles are merged first because the sorts below look up year, make, model and
+                    // description in result.Vehicle.
+                    composeVehicleData( result, batch );
+                    // Everything that reads or replaces the result's arrays runs under this lock, the
+                    // same one composeVehicleData takes.
+                    lock (result)
                     {
-                        // The first batch to report a market wins; later ones are ignored.
-                        if ( result.Market == null )
-                            result.Market = batch.Market;
-                    }
-                    if (batch.Term != null)
-                    {
-                        List<mScopeTermResponse> terms = result.Term?.ToList() ?? new List<mScopeTermResponse>();
-                        foreach (var batchTerm in batch.Term)
+                        if (batch.Market != null)
                         {
-                            // Terms are merged by value, so items from different batches for the
-                            // same term end up in one entry.
-                            var term = terms.FirstOrDefault(f => f.Term == batchTerm.Term);
-                            if (term == null)
+                            // The first batch to report a market wins; later ones are ignored.
+                            if ( result.Market == null )
+                                result.Market = batch.Market;
+                        }
+                        if (batch.Term != null)
+                        {
+                            List<mScopeTermResponse> terms = result.Term?.ToList() ?? new List<mScopeTermResponse>();
+                            foreach (var batchTerm in batch.Term)
                             {
-                                term = new mScopeTermResponse() { Term = batchTerm.Term };
-                                terms.Add(term);
-                            }
-
-                            if (batchTerm.Item != null)
-                            {
-                                List<mScopeVehicleResponse> items = term.Item?.ToList() ?? new List<mScopeVehicleResponse>();
-                                foreach (var item in batchTerm.Item)
+                                // Terms are merged by value, so items from different batches for the
+                                // same term end up in one entry.
+                                var term = terms.FirstOrDefault(f => f.Term == batchTerm.Term);
+                                if (term == null)
                                 {
-                                    if ( item.compareTo != null)
-                                    {
-                                        // Sorts by year descending, then make, model and
-                                        // description ascending; a missing vehicle or unparsable
-                                        // year sorts as year 0, after real years.
-                                        item.compareTo = item.compareTo.OrderByDescending(f => {
-                                            var v = result.Vehicle.FirstOrDefault(t => t.id == f.id);
-                                            if (v == null)
-                                                return 0;
-                                            int year = 0;
-                                            if (!int.TryParse(v.Year, out year))
-                                                return 0;
-
-                                            return year;
-                                        }
-                                        ).ThenBy(f => result.Vehicle.FirstOrDefault(t => t.id == f.id)?.Make ?? "")
-                                        .ThenBy(f => result.Vehicle.FirstOrDefault(t => t.id == f.id)?.Model ?? "")
-                                        .ThenBy(f => result.Vehicle.FirstOrDefault(t => t.id == f.id)?.Description ?? "")
-                                        .ToArray();
-
-                                    }
+                                    term = new mScopeTermResponse() { Term = batchTerm.Term };
+                                    terms.Add(term);
                                 }
-                                items.AddRange(batchTerm.Item);
-                                // The whole term list is sorted again after every merge so the
-                                // final order does not depend on which batch finished first.
-                                items = items.OrderByDescending( f => {
+
+                                if (batchTerm.Item != null)
+                                {
+                                    List<mScopeVehicleResponse> items = term.Item?.ToList() ?? new List<mScopeVehicleResponse>();
+                                    foreach (var item in batchTerm.Item)
+                                    {
+                                        if ( item.compareTo != null)
+                                        {
+                                            // Sorts by year descending, then make, model and
+                                            // description ascending; a missing vehicle or unparsable
+                                            // year sorts as year 0, after real years.
+                                            item.compareTo = item.compareTo.OrderByDescending(f => {
                                                 var v = result.Vehicle.FirstOrDefault(t => t.id == f.id);
                                                 if (v == null)
                                                     return 0;
@@ -229,24 +212,48 @@ namespace mScope
                                             ).ThenBy(f => result.Vehicle.FirstOrDefault(t => t.id == f.id)?.Make ?? "")
                                             .ThenBy(f => result.Vehicle.FirstOrDefault(t => t.id == f.id)?.Model ?? "")
                                             .ThenBy(f => result.Vehicle.FirstOrDefault(t => t.id == f.id)?.Description ?? "")
-                                            .ToList<mScopeVehicleResponse>();
+                                            .ToArray();
+
+                                        }
+                                    }
+                                    items.AddRange(batchTerm.Item);
+                                    // The whole term list is sorted again after every merge so the
+                                    // final order does not depend on which batch finished first.
+                                    items = items.OrderByDescending( f => {
+                                                    var v = result.Vehicle.FirstOrDefault(t => t.id == f.id);
+                                                    if (v == null)
+                                                        return 0;
+                                                    int year = 0;
+                                                    if (!int.TryParse(v.Year, out year))
+                                                        return 0;
+
+                                                    return year;
+                                                }
+                                                ).ThenBy(f => result.Vehicle.FirstOrDefault(t => t.id == f.id)?.Make ?? "")
+                                                .ThenBy(f => result.Vehicle.FirstOrDefault(t => t.id == f.id)?.Model ?? "")
+                                                .ThenBy(f => result.Vehicle.FirstOrDefault(t => t.id == f.id)?.Description ?? "")
+                                                .ToList<mScopeVehicleResponse>();
                                     
-                                term.Item= items.ToArray();
+                                    term.Item= items.ToArray();
+                                }
                             }
+                            result.Term = terms.ToArray();
                         }
-                        result.Term = terms.ToArray();
-                    }
                     
-                }
+                    }
                 
-                // Break lets batches already started finish but stops new ones from starting.
-                if (bs.doBreak)
-                    batchstate.Break();
+                    // Stop lets batches already started finish but stops new ones from starting.
+                    if (bs.doBreak)
+                        batchstate.Stop();
+                }
+                );
             }
-            );
+            finally
+            {
+                // Ends the watcher loop on its next check, also when a batch throws.
+                bs.batchComplete = true;
+            }
             result.Success = !bs.doBreak;
-            // Ends the watcher loop on its next check.
-            bs.batchComplete = true;
 
             return result;
         }

@@ -1,6 +1,7 @@
 using MARSE.Core;
 using mScope.Core;
 using mScope.Process;
+using SELRIVEX.Communication;
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -103,6 +104,21 @@ namespace mScope.Tests
             Assert.Equal("from a string", TestData.Blob("blob-tests", "tests/text.txt").DownloadText());
             Assert.True(AzureBlob.blobExists(textUri));
             Assert.False(AzureBlob.blobExists(textUri.Replace("text.txt", "missing.txt")));
+        }
+
+        [Fact]
+        public void CombinedReportFailsWhenItsUploadFails()
+        {
+            var storage = DefaultConfig.Configuration.AppSettings.Settings["mScope.StorageConnectionString"];
+            storage.Value = "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=a2V5;BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1";
+            try
+            {
+                Assert.Throws<AggregateException>(() => Processor.executeCombineRequest(Guid.NewGuid(), TestData.Request(MarseConstants.ScanModeEnum.Lease), TestData.Response()));
+            }
+            finally
+            {
+                storage.Value = "UseDevelopmentStorage=true";
+            }
         }
 
         [Fact]

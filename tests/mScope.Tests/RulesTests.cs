@@ -41,6 +41,9 @@ namespace mScope.Tests
             Assert.Equal(new[] { 2, 3, 9, 1 }, Sort(mScopeSortTypeEnum.LowestPayment, true));
             Assert.Equal(new[] { 2, 1, 3, 9 }, Sort(mScopeSortTypeEnum.HighestMSRP));
             Assert.Equal(new[] { 1, 2, 3, 9 }, Sort(mScopeSortTypeEnum.Vehicle));
+            var unpriced = Items();
+            unpriced[1].programInfo = null;
+            Assert.Equal(new[] { 3, 1, 9, 2 }, ReportDataHelper.GetSort(unpriced, mScopeSortTypeEnum.HighestPVI, false, null).Select(i => i.id));
         }
 
         [Fact]
@@ -110,6 +113,9 @@ namespace mScope.Tests
                 ExcelHelper.AddRate(ews, parent, 5.25, MarseConstants.CalcTypeEnum.Cap, 5, 1, mScopeLegend.Captive);
                 ExcelHelper.AddPVIIfExistWithColor(ews, parent, null, 5, 2, mScopeLegend.NonCaptive);
                 ExcelHelper.AddResidualIfExistWithColor(ews, parent, 58.5, 5, 3, false, mScopeLegend.NonCaptive);
+                ExcelHelper.AddRate(ews, parent, double.NaN, MarseConstants.CalcTypeEnum.ADO, 6, 1, mScopeLegend.Captive);
+                ExcelHelper.AddRate(ews, parent, double.NaN, 6, 2, StyleNames.RateWhiteStyle);
+                ExcelHelper.AddRate(ews, parent, double.NaN, 6, 3);
 
                 Assert.Equal(nameof(StyleNames.ResidualIfExistWithColorGreenStyleDollar), ews.Cells[1, 1].StyleName);
                 Assert.Equal(nameof(StyleNames.ResidualIfExistWithColorYellowStyleDollar), ews.Cells[1, 2].StyleName);
@@ -128,6 +134,8 @@ namespace mScope.Tests
                 Assert.Equal(0.0525m, ews.Cells[5, 1].Value);
                 Assert.Equal(nameof(StyleNames.RedStyle), ews.Cells[5, 2].StyleName);
                 Assert.Equal(nameof(StyleNames.ResidualNotRoundToIfExistWithColorYellowStylePercent), ews.Cells[5, 3].StyleName);
+                Assert.Equal(new[] { nameof(StyleNames.RedStyle), nameof(StyleNames.RedStyle), nameof(StyleNames.WhiteStyle) }, Enumerable.Range(1, 3).Select(c => ews.Cells[6, c].StyleName));
+                Assert.All(Enumerable.Range(1, 3), c => Assert.Null(ews.Cells[6, c].Value));
             }
         }
     }

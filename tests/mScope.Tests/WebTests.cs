@@ -162,6 +162,8 @@ namespace mScope.Tests
             Assert.Equal(5, array.Term[0].Item.Single().id);
             Assert.Equal(new[] { 6, 7 }, array.Term[0].Item[0].compareTo.Select(c => c.id));
             Assert.Equal(new[] { 5, 6, 7 }, array.Vehicle.Select(v => v.id).OrderBy(id => id));
+            request.trackVehicle = new mScopeRequestVehicle[0];
+            Assert.Equal(5, JsonConvert.DeserializeObject<mScopeResponse>(Post("/runmscopedebug", JsonConvert.SerializeObject(request)).Item2).Term[0].Item.Single().id);
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace mScope.Process
         }
 
         /// <summary>
-        /// Determines if a blob at the specified root exists
+        /// Determines if a blob at the specified root exists; a failed check throws.
         /// </summary>
         /// <param name="url">Fully qualified url: https://account.blob.core.windows.net/container/path.ext</param>
         public static bool blobExists( string url )
@@ -69,7 +69,7 @@ namespace mScope.Process
             try {
                 var blob = client.GetBlobReferenceFromServer(new Uri(url));
                 return blob.Exists();
-            } catch {
+            } catch (StorageException e) when (e.RequestInformation?.HttpStatusCode == 404) {
                 return false;
             }
 

@@ -32,13 +32,15 @@ namespace mScope.Process
         public static async Task<string> PostAsync(string uri, string data)
         {
             logger.Debug("httpClient call started");
-            HttpResponseMessage response = await httpClient.PostAsync(uri, new StringContent(data));
-            logger.Debug("httpClient call done");
-            // A non-success status throws here, so callers get either a body or an exception.
-            response.EnsureSuccessStatusCode();
-            var jsonstring = await response.Content.ReadAsStringAsync();
-            var content = jsonstring;
-            return await Task.Run( () => content);
+            using (HttpResponseMessage response = await httpClient.PostAsync(uri, new StringContent(data)))
+            {
+                logger.Debug("httpClient call done");
+                // A non-success status throws here, so callers get either a body or an exception.
+                response.EnsureSuccessStatusCode();
+                var jsonstring = await response.Content.ReadAsStringAsync();
+                var content = jsonstring;
+                return await Task.Run( () => content);
+            }
         }
         
         /// <summary>

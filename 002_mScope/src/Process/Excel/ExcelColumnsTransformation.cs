@@ -98,9 +98,9 @@ namespace mScope.Process.Excel
 
                         if (selected.Equals("Vehicle"))
                         {
-                            // Uses the column's position in the source sheet, not in the new
-                            // sheet. The freeze set in the freeze block below replaces this one.
-                            excelWorksheet.View.FreezePanes(2, cell.Start.Column + 1);
+                            // Uses the column's position in the new sheet. The freeze set in the
+                            // freeze block below replaces this one.
+                            excelWorksheet.View.FreezePanes(2, i + 1);
                         }
                         i++;
                     }

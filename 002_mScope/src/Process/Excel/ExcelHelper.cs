@@ -72,7 +72,7 @@ namespace mScope.Process.Excel
             style3.Style.Fill.PatternType = ExcelFillStyle.Solid;
             style3.Style.Fill.BackgroundColor.SetColor(Color.Yellow);
             style3.Style.Font.Color.SetColor(Color.Black);
-            style3.Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
+            style3.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
             style3.Style.Border.Top.Style = ExcelBorderStyle.Hair;
             style3.Style.Border.Top.Color.SetColor(Color.Black);
             style3.Style.Border.Left.Style = ExcelBorderStyle.Hair;
@@ -86,7 +86,7 @@ namespace mScope.Process.Excel
             style4.Style.Fill.PatternType = ExcelFillStyle.Solid;
             style4.Style.Fill.BackgroundColor.SetColor(Color.Green);
             style4.Style.Font.Color.SetColor(Color.White);
-            style4.Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
+            style4.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
             style4.Style.Border.Top.Style = ExcelBorderStyle.Hair;
             style4.Style.Border.Top.Color.SetColor(Color.Black);
             style4.Style.Border.Left.Style = ExcelBorderStyle.Hair;
@@ -594,12 +594,12 @@ namespace mScope.Process.Excel
 
         /// <summary>
         /// Writes one bold, centred header row with thin boxed cells starting at startcol. The bold
-        /// and centre range runs from startcol to column headers.Count.
+        /// and centre range covers the header cells, from startcol to startcol + headers.Count - 1.
         /// </summary>
         public static void AddHeader(ExcelWorksheet ews, List<String> headers, int row, int startcol = 1, bool freeze = true, int freezeCol = 0)
         {
-            ews.Cells[row, startcol, row, headers.Count].Style.Font.Bold = true;
-            ews.Cells[row, startcol, row, headers.Count].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
+            ews.Cells[row, startcol, row, startcol + headers.Count - 1].Style.Font.Bold = true;
+            ews.Cells[row, startcol, row, startcol + headers.Count - 1].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
             for (int c = 0; c < headers.Count; c++)
             {
                 ews.Cells[row, c + startcol].Style.Border.BorderAround(ExcelBorderStyle.Thin, Color.Black);
@@ -638,9 +638,11 @@ namespace mScope.Process.Excel
         /// </summary>
         public static void AddImage(ExcelWorksheet ews, string fileName, string text)
         {
-            var img = Image.FromFile(HostingEnvironment.MapPath("~/images/") + fileName);
-            ExcelPicture pic = (ExcelPicture)ews.Drawings.AddPicture(text, img);
-            pic.SetSize(100);
+            using (var img = Image.FromFile(HostingEnvironment.MapPath("~/images/") + fileName))
+            {
+                ExcelPicture pic = (ExcelPicture)ews.Drawings.AddPicture(text, img);
+                pic.SetSize(100);
+            }
         }
 
         /// <summary>
@@ -919,9 +921,8 @@ namespace mScope.Process.Excel
         }
 
         /// <summary>
-        /// Any alignment other than Right selects the TextAlignmentCenter styles. Only the white
-        /// one of those styles is centred; the yellow and green ones are right-aligned. The hint
-        /// becomes a cell note authored as "mDesking".
+        /// Any alignment other than Right selects the TextAlignmentCenter styles, which are all
+        /// centred. The hint becomes a cell note authored as "mDesking".
         /// </summary>
         public static void AddText(ExcelWorksheet ews, object parent, string value, int row, int col, mScopeLegend legend = mScopeLegend.None, ExcelHorizontalAlignment alignment = ExcelHorizontalAlignment.Right, string hint = null)
         {
@@ -1076,12 +1077,11 @@ namespace mScope.Process.Excel
         }
 
         /// <summary>
-        /// Only null is treated as missing here. The value cannot be NaN when it reaches the
-        /// decimal cast below.
+        /// Null and NaN are treated as missing here, so no NaN reaches the decimal casts below.
         /// </summary>
         public static void AddRate(ExcelWorksheet ews, object parent, double? value, MarseConstants.CalcTypeEnum calctype, int row, int col, mScopeLegend legend = mScopeLegend.None)
         {
-            if (parent == null || !value.HasValue)
+            if (parent == null || !value.HasValue || double.IsNaN(value.Value))
             {
                 if (legend == mScopeLegend.None)
                 {
@@ -1110,8 +1110,6 @@ namespace mScope.Process.Excel
                     // five decimals. The format is set on the cell itself, over the number format
                     // of the named style.
                     case MarseConstants.CalcTypeEnum.ADO:
-                        // Casting to decimal throws OverflowException for NaN or infinity. Unlike
-                        // the currency and percent helpers, this path does not screen out NaN.
                         ews.Cells[row, col].Value = (decimal)value.Value;
                         ews.Cells[row, col].Style.Numberformat.Format = "0.00";
                         break;
@@ -1139,7 +1137,7 @@ namespace mScope.Process.Excel
         /// </summary>
         public static void AddRate(ExcelWorksheet ews, object parent, double? value, int row, int col, StyleNames styleName)
         {
-            if (parent == null || !value.HasValue)
+            if (parent == null || !value.HasValue || double.IsNaN(value.Value))
             {
                 ews.Cells[row, col].StyleName = StyleNames.RedStyle.ToString();
             }
@@ -1152,7 +1150,7 @@ namespace mScope.Process.Excel
 
         public static void AddRate(ExcelWorksheet ews, object parent, double? value, int row, int col, mScopeLegend legend = mScopeLegend.None)
         {
-            if (parent == null || !value.HasValue)
+            if (parent == null || !value.HasValue || double.IsNaN(value.Value))
             {
                 if (legend == mScopeLegend.None)
                 {

@@ -72,7 +72,7 @@ namespace mScope.Process.Reports
                     // Weighted reports sort by weightedSpread and others by Spread, ascending;
                     // null spreads sort first.
                     case mScopeSortTypeEnum.BestPayment: ret = ret?.OrderBy(t => (!isReportWeighted ? t?.Spread : t?.weightedSpread) )?.ToList() ?? new List<mScopeVehicleResponse>(); break;
-                    case mScopeSortTypeEnum.HighestPVI: ret = ret?.OrderByDescending(t => t?.programInfo.PVI ?? 0)?.ToList(); break;
+                    case mScopeSortTypeEnum.HighestPVI: ret = ret?.OrderByDescending(t => t?.programInfo?.PVI ?? 0)?.ToList(); break;
                     case mScopeSortTypeEnum.LowestPayment: ret = ret?.OrderBy(t =>(!isReportWeighted ? t?.programInfo?.Payment : t?.comparedWeightedPayment) ?? 0)?.ToList(); break;
                     // Orders descending by MSRP, looked up by id in vehicleData. Results with no
                     // matching vehicle get a null key and come last.
@@ -93,7 +93,7 @@ namespace mScope.Process.Reports
                     // This overload always uses weightedSpread, whatever the weighting of the
                     // report.
                     case mScopeSortTypeEnum.BestPayment: ret = ret?.OrderBy(t => t?.weightedSpread)?.ToList() ?? new List<ReportData>(); break;
-                    case mScopeSortTypeEnum.HighestPVI: ret = ret?.OrderByDescending(t => t?.programInfo.PVI ?? 0)?.ToList(); break;
+                    case mScopeSortTypeEnum.HighestPVI: ret = ret?.OrderByDescending(t => t?.programInfo?.PVI ?? 0)?.ToList(); break;
                     case mScopeSortTypeEnum.LowestPayment: ret = ret?.OrderBy(t => t?.programInfo?.Payment ?? 0)?.ToList(); break;
                     // As in the vehicle-response overload, this orders descending, and rows with a
                     // null vehicle go last.
