@@ -27,7 +27,8 @@ namespace mScope.Web
         public static ConcurrentQueue<Tuple<mScopeProcess, mScopeRequest>> customerScanQueue = new ConcurrentQueue<Tuple<mScopeProcess, mScopeRequest>>();
 
         private static volatile int currentScanCount = 0;
-        private static volatile bool customerIsProcessing = false;
+        // Customer scans now running; internal scans start only while none runs.
+        private static int customerIsProcessing = 0;
 
         public static mScopeProcess InitProcess(mScopeProcess process, mScopeRequest request)
         {
@@ -63,7 +64,7 @@ namespace mScope.Web
                                 taskProcess tsk = DLMTaskManager.getTask(pRequest.Item1.processId);
                                 if (tsk != null && tsk.state != taskProcess.taskState.Failed)
                                 {
-                                    customerIsProcessing = true;
+                                    Interlocked.Increment(ref customerIsProcessing);
                                     try
                                     {
                                         Interlocked.Increment(ref currentScanCount);
@@ -75,11 +76,11 @@ namespace mScope.Web
                                         logger.Debug($"DeQueueRequest processId={pRequest.Item1.processId.ToString()} ");
                                         customerReportQueue.Enqueue(new Tuple<Guid, mScopeRequest, mScopeResponse>(pRequest.Item1.processId, pRequest.Item2, result));
 
-                                        customerIsProcessing = false;
+                                        Interlocked.Decrement(ref customerIsProcessing);
                                     }
                                     catch (AggregateException aEx)
                                     {
-                                        customerIsProcessing = false;
+                                        Interlocked.Decrement(ref customerIsProcessing);
                                         if (currentScanCount > 0)
                                             Interlocked.Decrement(ref currentScanCount);
 
@@ -89,7 +90,7 @@ namespace mScope.Web
                                     }
                                     catch (Exception eEx)
                                     {
-                                        customerIsProcessing = false;
+                                        Interlocked.Decrement(ref customerIsProcessing);
                                         if (currentScanCount > 0)
                                             Interlocked.Decrement(ref currentScanCount);
 
@@ -103,7 +104,7 @@ namespace mScope.Web
                         Thread.Sleep(500);
                         Task.Run(() =>
                         {
-                            if (!customerIsProcessing && internalScanQueue.Count > 0 && internalScanQueue.TryDequeue(out Tuple<mScopeProcess, mScopeRequest> pRequest))
+                            if (customerIsProcessing == 0 && internalScanQueue.Count > 0 && internalScanQueue.TryDequeue(out Tuple<mScopeProcess, mScopeRequest> pRequest))
                             {
                                 taskProcess tsk = DLMTaskManager.getTask(pRequest.Item1.processId);
                                 if (tsk != null && tsk.state != taskProcess.taskState.Failed)

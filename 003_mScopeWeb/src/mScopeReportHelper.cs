@@ -102,6 +102,8 @@ namespace mScope.Web
                                                 saveReport(data.Item1, data.Item2, new mScopeReportResponse());
                                             }
                                         }
+                                        // Tracked while the report runs, so the poking loop checks it.
+                                        currentReports.TryAdd(data.Item1, null);
                                         var report = RunReports(data.Item1, data.Item2, data.Item3);
                                         Task rem2;
                                         currentReports.TryRemove(data.Item1, out rem2);
@@ -118,7 +120,6 @@ namespace mScope.Web
 
                                             DLMTaskManager.CompleteTask(data.Item1, "Done");
                                         }
-                                        currentReports.TryAdd(data.Item1, null);
                                     }
                                     catch (AggregateException ex)
                                     {

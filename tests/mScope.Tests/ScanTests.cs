@@ -6,11 +6,14 @@ using Newtonsoft.Json;
 using OfficeOpenXml;
 using SELRIVEX.Redis;
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace mScope.Tests
@@ -123,6 +126,8 @@ namespace mScope.Tests
                 var task = DLMTaskManager.getTask((Guid)AppDomain.CurrentDomain.GetData("processId"));
                 AppDomain.CurrentDomain.SetData("state", task.state);
                 AppDomain.CurrentDomain.SetData("text", task.state == taskProcess.taskState.Failed ? task.error : task.message);
+                var tracked = (ConcurrentDictionary<Guid, Task>)typeof(mScopeReportHelper).GetField("currentReports", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                AppDomain.CurrentDomain.SetData("tracked", tracked.ContainsKey(task.processId));
             }
         }
 
@@ -135,6 +140,7 @@ namespace mScope.Tests
             var processId = Queue(request);
 
             Assert.Equal(Tuple.Create(taskProcess.taskState.Completed, "Done"), Finished(processId));
+            Assert.False((bool)program.GetData("tracked"));
             Assert.Equal(true, TestData.Run("select BILLABLE from MSCOPE_REPORT_HISTORY where PROCESS_ID = @id", "@id", processId));
             var report = JsonConvert.DeserializeObject<mScopeReportResponse>(runmScopeProcess.getReport(processId));
             Assert.True(AzureBlob.blobExists(report.rawjsonUri));
