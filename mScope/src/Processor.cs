@@ -40,7 +40,7 @@ namespace mScope
             {
                 if (_mScopeAPIURL == null)
                 {
-                    _mScopeAPIURL = DefaultConfig.GetConfigValue("mScope.UrlREST"); ;
+                    _mScopeAPIURL = DefaultConfig.GetConfigValue("mScope.UrlREST");
                 }
                 return _mScopeAPIURL;
             }
@@ -204,7 +204,7 @@ namespace mScope
         {
             // This overwrites any Request already set on the incoming request.
             request.Request = convertmScanAPIRequestToMARSE(request);
-            return Scans.Execute(processId, request, actionProgress, actionError); ;
+            return Scans.Execute(processId, request, actionProgress, actionError);
         }
 
         public static mScopeReportResponseItem getmScopeReportResponseItem(mScopeReportRequest request)
@@ -225,17 +225,17 @@ namespace mScope
                     // time just like the raw JSON blobs.
                     string blobname = $"xlsxzip_{uniqueKey}_{rname}.zip";
                     result.reportName = rname.MakeValidFileName();
-                    result.blobName = (blobname).MakeValidFileName();
+                    result.blobName = blobname.MakeValidFileName();
                     // The URI uses the lowercased blob name, but result.blobName keeps the
                     // original case, so the two can differ in case.
-                    result.reportUri = Uri.EscapeUriString($"https://{AzureBlob.azureAccount}/{request.mScopeRequest.processParams.Account}/excelzip/{(blobname).ToLower().MakeValidFileName()}");
+                    result.reportUri = Uri.EscapeUriString($"https://{AzureBlob.azureAccount}/{request.mScopeRequest.processParams.Account}/excelzip/{blobname.ToLower().MakeValidFileName()}");
                     break;
                 case mScope.Core.mScopeReportTypeEnum.HTML:
                     string hname = String.Format("{0}{1}", reportName, ".html");
                     string hblobname = $"htmlzip_{uniqueKey}_{hname}.zip";
                     result.reportName = hname.MakeValidFileName();
                     result.blobName = hblobname.MakeValidFileName();
-                    result.reportUri = Uri.EscapeUriString($"https://{AzureBlob.azureAccount}/{request.mScopeRequest.processParams.Account}/htmlzip/{(hblobname).ToLower().MakeValidFileName()}");
+                    result.reportUri = Uri.EscapeUriString($"https://{AzureBlob.azureAccount}/{request.mScopeRequest.processParams.Account}/htmlzip/{hblobname.ToLower().MakeValidFileName()}");
                     break;
                 default:
                     break;
@@ -283,10 +283,10 @@ namespace mScope
                 // tempCash at 0. For example, 1499.6 rounds to "1500".
                 double.TryParse(request.mScopeRequest.processParams.customerCash.ToString(), out tempCash);
             }
-            var r1 = Convert.ToInt32(Math.Round(tempCash)).ToString();
+            var roundedCash = Convert.ToInt32(Math.Round(tempCash)).ToString();
             // The ZIP is padded to five digits, so 2134 becomes "02134". The "hh" and "tt" parts
             // give a 12-hour clock with AM/PM.
-            string reportName = $"{request.mScopeRequest.processParams.reportName.Replace(" ", "_")}_{tempSM}_{request.mScopeRequest.ZIP.ToString().PadLeft(5, '0')}_{tempAM}_{tempCS}_{r1}_{tempdateUtc.ToString("yyyy-MM-dd_hh-mm-ss-tt")}";
+            string reportName = $"{request.mScopeRequest.processParams.reportName.Replace(" ", "_")}_{tempSM}_{request.mScopeRequest.ZIP.ToString().PadLeft(5, '0')}_{tempAM}_{tempCS}_{roundedCash}_{tempdateUtc.ToString("yyyy-MM-dd_hh-mm-ss-tt")}";
             // When report details are turned off, the name keeps only the title and the timestamp.
             if (!request.mScopeRequest.processParams.includeReportDetailsInReportName)
             {
@@ -297,7 +297,6 @@ namespace mScope
 
         public static mScopeReportRequest GetmScopeReportRequest(Guid processId, mScope.Core.mScopeReportTypeEnum reporttype, mScopeRequest request, mScopeResponse response)
         {
-            List<string> cellFormats = new List<string>();
             var reportRequest = new mScopeReportRequest()
             {
                 callTimeStampLocalTimeZone = request.Request.callTimeStampLocalTimeZone,
@@ -320,9 +319,8 @@ namespace mScope
                 mScopeData = response
             };
 
-            // This repeats the null set in the initializer. The array is only filled when a lease
-            // scan returns at least one term with matching items.
-            reportRequest.composeParams.trackLenderCalcType = null;
+            // The array is only filled when a lease scan returns at least one term with matching
+            // items.
             if (request.scanMode == MarseConstants.ScanModeEnum.Lease && response.Term != null && response.Term.Length > 0)
             {
                 // Only items with no tgtAcquisition are counted. Program infos are made distinct
@@ -377,7 +375,7 @@ namespace mScope
                 default:
                     break;
             }
-            logger.Debug($"buildOneReport type={request.reportType.ToString()} done");
+            logger.Debug($"buildOneReport type={request.reportType} done");
             return result;
         }
 

@@ -143,9 +143,6 @@ namespace mScope
                 vehicles.RemoveRange(0, ct);
             }
 
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
-            
             try
             {
                 Parallel.ForEach(batches, new ParallelOptions() { MaxDegreeOfParallelism = cores }, (_batcharray, batchstate, batchindex) =>

@@ -37,9 +37,7 @@ namespace mScope.Process
                 logger.Debug("httpClient call done");
                 // A non-success status throws here, so callers get either a body or an exception.
                 response.EnsureSuccessStatusCode();
-                var jsonstring = await response.Content.ReadAsStringAsync();
-                var content = jsonstring;
-                return await Task.Run( () => content);
+                return await response.Content.ReadAsStringAsync();
             }
         }
         

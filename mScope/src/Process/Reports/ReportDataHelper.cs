@@ -122,7 +122,6 @@ namespace mScope.Process.Reports
 
             sqlClient.Execute((rowidx, j) =>
             {
-                jData = new JObject();
                 jData = JObject.Parse(j.Value<string>("SCAN_PARAMETERS"));
 
                 // Templates saved without the column settings get the defaults, column selection
