@@ -36,7 +36,7 @@ namespace mScope.Process.Excel
                 #region Set variables
 
 
-                List<string> SelectedColumns = TParams != null ? TParams["ReportSelectedColumns"].Select(x => x.Value<string>("columnName")).ToList() : null;
+                List<string> SelectedColumns = TParams["ReportSelectedColumns"].Select(x => x.Value<string>("columnName")).ToList();
 
                 // Header cells are the non-empty cells in row 1. Last() assumes row 1 has at least
                 // one value.
@@ -59,7 +59,6 @@ namespace mScope.Process.Excel
                 // Columns are copied into a new sheet because reordering in place would overwrite
                 // columns not yet copied.
                 ExcelWorksheet excelWorksheet = excelSheet.Workbook.Worksheets.Add("temp");
-                excelWorksheet.Name = "temp";
                 string sheetName = excelSheet.Name;
 
                 // i is the next target column in the new sheet.
@@ -138,7 +137,7 @@ namespace mScope.Process.Excel
                     // Freezes seven columns only when the first seven headers are Year, Make,
                     // Model, MsCode, M.Number, Trim and MSRP in that order. Otherwise the
                     // freezeCol argument is used.
-                    if (excelWorksheet != null && lastColumn2 > 5 && excelHeaderList.Length > 6
+                    if (lastColumn2 > 5 && excelHeaderList.Length > 6
                         && excelHeaderList[0].Value.ToString().Trim().Equals("Year")
                         && excelHeaderList[1].Value.ToString().Trim().Equals("Make")
                         && excelHeaderList[2].Value.ToString().Trim().Equals("Model")

@@ -640,7 +640,7 @@ namespace mScope.Process.Excel
         {
             using (var img = Image.FromFile(HostingEnvironment.MapPath("~/images/") + fileName))
             {
-                ExcelPicture pic = (ExcelPicture)ews.Drawings.AddPicture(text, img);
+                ExcelPicture pic = ews.Drawings.AddPicture(text, img);
                 pic.SetSize(100);
             }
         }
@@ -657,14 +657,14 @@ namespace mScope.Process.Excel
             double numChars = 1;
             if (width >= 1)
             {
-                numChars = Math.Round((Math.Round(7 * (width - 0)) - 5) / 7, 2);
+                numChars = Math.Round((Math.Round(7 * width) - 5) / 7, 2);
             }
             else
             {
                 // Below one character a 12-step scale is used. Math.Round rounds halves to even,
                 // so for width 0.5 round(2.5) is 2: numChars = (6 - 2) / 12 = 0.33, x =
                 // round(2.04) / 12 = 0.1667, and the result is about 0.667.
-                numChars = Math.Round((Math.Round(12 * (width - 0)) - Math.Round(5 * width)) / 12, 2);
+                numChars = Math.Round((Math.Round(12 * width) - Math.Round(5 * width)) / 12, 2);
             }
 
             //characters
@@ -672,11 +672,11 @@ namespace mScope.Process.Excel
             double x = 0;
             if (width >= 1)
             {
-                x = Math.Round(7 * chars - 0) / 7;
+                x = Math.Round(7 * chars) / 7;
             }
             else
             {
-                x = Math.Round(12 * chars - 0) / 12 + 0;
+                x = Math.Round(12 * chars) / 12;
             }
 
             // A zero width gives numChars 0, so the result is 0 and is not padded.

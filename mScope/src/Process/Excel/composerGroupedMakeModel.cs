@@ -52,13 +52,13 @@ namespace mScope.Process.Excel
                 using (ExcelPackage excel = new ExcelPackage(report))
                 {
                     ExcelHelper.AddStyles(excel);
-                    var worksheet2 = excel.Workbook.Worksheets.Add("Report Info");
+                    var worksheet = excel.Workbook.Worksheets.Add("Report Info");
 
                     SELRIVEX.Redis.DLMTaskManager.TaskProgress(request.processId, 60, 100, "Progress (Building Reports)");
 
                     SELRIVEX.Redis.DLMTaskManager.TaskProgress(request.processId, 65, 100, "Progress (Building Reports)");
 
-                    composeSheetReportInfo(worksheet2, request, isLease);
+                    composeSheetReportInfo(worksheet, request, isLease);
 
                     SELRIVEX.Redis.DLMTaskManager.TaskProgress(request.processId, 70, 100, "Progress (Building Reports)");
 
@@ -284,7 +284,7 @@ namespace mScope.Process.Excel
                             }
                             if (request.processParams.tgtAcquisition?.higherPayment?.ratePercentInRoll > 0)
                             {
-                                ExcelHelper.AddCustomCell(ews, new List<string> { "Maximum Money Factor: ", ReportDataHelper.dbltostr(request.processParams.tgtAcquisition?.higherPayment?.moneyFactor ?? 0, 5).ToString() }, row++, firstCol);
+                                ExcelHelper.AddCustomCell(ews, new List<string> { "Maximum Money Factor: ", ReportDataHelper.dbltostr(request.processParams.tgtAcquisition?.higherPayment?.moneyFactor ?? 0, 5) }, row++, firstCol);
                             }
                         }
                         if (request.composeParams.trackLenderCalcType != null && request.composeParams.trackLenderCalcType.Any(t => t == MarseConstants.CalcTypeEnum.I))
@@ -488,8 +488,8 @@ namespace mScope.Process.Excel
             }
 
             //Final
-            ews.Column(1).Width = ExcelHelper.GetTrueColumnWidth(31.71);
-            ews.Column(2).Width = ExcelHelper.GetTrueColumnWidth(31);
+            ews.Column(firstCol).Width = ExcelHelper.GetTrueColumnWidth(31.71);
+            ews.Column(secondCol).Width = ExcelHelper.GetTrueColumnWidth(31);
 
         }
 
@@ -501,17 +501,15 @@ namespace mScope.Process.Excel
         /// </summary>
         private static void processTerms(ExcelPackage excel, mScopeReportRequest request, bool isLease, List<ReportData> data)
         {
-            int pageIndex = 25;
             int firstRow = 1;
             foreach (var term in request.mScopeData.Term.OrderBy(f => f.Term))
             {
-                var worksheet2 = excel.Workbook.Worksheets.Add($@"{term.Term.ToString()}");
+                var worksheet = excel.Workbook.Worksheets.Add(term.Term.ToString());
                 //Compose table
-                composeSheet(worksheet2, request, term, isLease, data, firstRow);
+                composeSheet(worksheet, request, term, isLease, data, firstRow);
                 // Columns are reordered only after the sheet is filled, so the reordering sees the
                 // final header row.
-                ExcelColumnsTransformation.SetDynamicColumnOrderSheet(worksheet2, false, request, firstRow);
-                pageIndex++;
+                ExcelColumnsTransformation.SetDynamicColumnOrderSheet(worksheet, false, request, firstRow);
                 logger.Debug($"Term {term.Term} done");
             }
         }
