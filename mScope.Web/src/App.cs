@@ -154,16 +154,16 @@ namespace mScope.Web
                     mScopeAPIQueue.customerReportQueue.TryDequeue(out Tuple<Guid, mScopeRequest, mScopeResponse> pReq);
                     if (pReq != null)
                     {
-                        logger.Debug($"DeQueue type={pReq.Item2.processParams.reportName.ToString()} id={pReq.Item1.ToString()}");
-                        responseData = $"{JsonConvert.SerializeObject(pReq, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore })}";
+                        logger.Debug($"DeQueue type={pReq.Item2.processParams.reportName} id={pReq.Item1.ToString()}");
+                        responseData = JsonConvert.SerializeObject(pReq, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore });
                     }
                     else
                     {
                         mScopeAPIQueue.internalReportQueue.TryDequeue(out Tuple<Guid, mScopeRequest, mScopeResponse> pReq2);
                         if (pReq2 != null)
                         {
-                            logger.Debug($"DeQueue type={pReq2.Item2.processParams.reportName.ToString()} id={pReq2.Item1.ToString()}");
-                            responseData = $"{JsonConvert.SerializeObject(pReq2, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore })}";
+                            logger.Debug($"DeQueue type={pReq2.Item2.processParams.reportName} id={pReq2.Item1.ToString()}");
+                            responseData = JsonConvert.SerializeObject(pReq2, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore });
                         }
                     }
 
@@ -190,7 +190,7 @@ namespace mScope.Web
                 mScopeReportResponseItem result = Processor.buildOneReport(request);
                 logger.Debug($"mScopeBuildOneReport result done");
 
-                string resultStr = $"{JsonConvert.SerializeObject(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore })}";
+                string resultStr = JsonConvert.SerializeObject(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore });
                 logger.Debug($"mScopeBuildOneReport result done2");
                 var ret = ctx.Write(resultStr);
                 logger.Debug($"mScopeBuildOneReport result done3");
@@ -220,7 +220,7 @@ namespace mScope.Web
                 return OwinContext.Error(ctx, 500, $"request.processParams.Account cannot be null or empty");
 
 
-            mScopeProcess process = new mScopeProcess { processId = Guid.NewGuid(), processName = "mScope" };
+            mScopeProcess process = new mScopeProcess { processId = Guid.NewGuid(), processName = mScopeProcess.Name };
 
             try
             {
@@ -323,7 +323,7 @@ namespace mScope.Web
                 mScopeReportResponseItem result = Processor.buildOneReport(repRequest);
                 logger.Debug($"runonereport result done");
 
-                string resultStr = $"{JsonConvert.SerializeObject(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore })}";
+                string resultStr = JsonConvert.SerializeObject(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore });
                 logger.Debug($"runonereport result done2");
                 var ret = ctx.Write(resultStr);
                 logger.Debug($"runonereport result done3");

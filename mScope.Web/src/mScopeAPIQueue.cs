@@ -52,7 +52,6 @@ namespace mScope.Web
             Task task = Task.Factory.StartNew(() =>
             {
                 bool DoIt = true;
-                int cnt = 0;
                 while (DoIt)
                 {
                     if (currentScanCount < 4)
@@ -142,7 +141,6 @@ namespace mScope.Web
                             }
                         });
                     }
-                    cnt++;
                     Thread.Sleep(3000);
                 }
             }, TaskCreationOptions.LongRunning);

@@ -253,36 +253,35 @@ namespace mScope.Web
         public static void saveReport(mScopeProcess process, mScopeRequest request, mScopeReportResponse report)
         {
             if (report == null) return;
-            var m_SQLClient = (SQLClient)@"
+            var sqlClient = (SQLClient)@"
                 insert into mScopeReport (DealershipId, ProcessId, VehicleSetId, CompetitiveVehicleSetId, Name, Request, Data)
                 values (@dealershipid, @processid, @vehiclesetid, @competitivevehiclesetid, @name, @request, @data)
             ";
-            m_SQLClient.ConnectionString = SQLClient.GetConnectionString("Dealership");
-            m_SQLClient.addPrm("@dealershipid", request.processParams.dealerId);
-            m_SQLClient.addPrm("@processid", process.processId);
-            m_SQLClient.addPrm("@vehiclesetid", request.processParams.vehicleSetId);
+            sqlClient.ConnectionString = SQLClient.GetConnectionString("Dealership");
+            sqlClient.addPrm("@dealershipid", request.processParams.dealerId);
+            sqlClient.addPrm("@processid", process.processId);
+            sqlClient.addPrm("@vehiclesetid", request.processParams.vehicleSetId);
             // A missing competitive set is stored as NULL rather than a value.
-            m_SQLClient.addPrm("@competitivevehiclesetid", request.processParams.competitiveVehicleSetId == null
-                                                            ? (int?)null : request.processParams.competitiveVehicleSetId.Value);
+            sqlClient.addPrm("@competitivevehiclesetid", request.processParams.competitiveVehicleSetId);
             // A missing report name is stored as an empty string.
-            m_SQLClient.addPrm("@name", request.processParams.reportName ?? "");
+            sqlClient.addPrm("@name", request.processParams.reportName ?? "");
             // The request and report are stored in full as indented JSON text.
-            m_SQLClient.addPrm("@request", JObject.FromObject(request).ToString(Formatting.Indented));
-            m_SQLClient.addPrm("@data", JObject.FromObject(report).ToString(Formatting.Indented));
-            m_SQLClient.Execute(true);
+            sqlClient.addPrm("@request", JObject.FromObject(request).ToString(Formatting.Indented));
+            sqlClient.addPrm("@data", JObject.FromObject(report).ToString(Formatting.Indented));
+            sqlClient.Execute(true);
         }
 
         public static string getReport(Guid processId)
         {
-            var m_SQLClient = (SQLClient)@"
+            var sqlClient = (SQLClient)@"
                 select Data from mScopeReport
                 where
                 ProcessId=@processid
             ";
-            m_SQLClient.ConnectionString = SQLClient.GetConnectionString("Dealership");
-            m_SQLClient.addPrm("@processid", processId);
+            sqlClient.ConnectionString = SQLClient.GetConnectionString("Dealership");
+            sqlClient.addPrm("@processid", processId);
             string result = null;
-            m_SQLClient.Execute(reader => {
+            sqlClient.Execute(reader => {
                 // result stays null when Data is NULL or no row is read.
                 if (!reader.IsDBNull(0))
                     result = reader.GetString(0);
