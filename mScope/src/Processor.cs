@@ -265,11 +265,11 @@ namespace mScope
             TimeZoneInfo zone;
             // The timestamp is first made UTC and then moved into the request's time zone. If the
             // zone id is missing or not recognised, the UTC value is kept.
-            var tempdateUtc = request.callTimeStampLocalTimeZone.ToUniversalTime();
+            var callTime = request.callTimeStampLocalTimeZone.ToUniversalTime();
             try
             {
                 zone = TimeZoneInfo.FindSystemTimeZoneById(request.processParams.Timezone);
-                tempdateUtc = TimeZoneInfo.ConvertTimeFromUtc(tempdateUtc, zone);
+                callTime = TimeZoneInfo.ConvertTimeFromUtc(callTime, zone);
             }
             catch (Exception e)
             {
@@ -286,11 +286,11 @@ namespace mScope
             var roundedCash = Convert.ToInt32(Math.Round(tempCash)).ToString();
             // The ZIP is padded to five digits, so 2134 becomes "02134". The "hh" and "tt" parts
             // give a 12-hour clock with AM/PM.
-            string reportName = $"{request.mScopeRequest.processParams.reportName.Replace(" ", "_")}_{tempSM}_{request.mScopeRequest.ZIP.ToString().PadLeft(5, '0')}_{tempAM}_{tempCS}_{roundedCash}_{tempdateUtc.ToString("yyyy-MM-dd_hh-mm-ss-tt")}";
+            string reportName = $"{request.mScopeRequest.processParams.reportName.Replace(" ", "_")}_{tempSM}_{request.mScopeRequest.ZIP.ToString().PadLeft(5, '0')}_{tempAM}_{tempCS}_{roundedCash}_{callTime.ToString("yyyy-MM-dd_hh-mm-ss-tt")}";
             // When report details are turned off, the name keeps only the title and the timestamp.
             if (!request.mScopeRequest.processParams.includeReportDetailsInReportName)
             {
-                reportName = $"{request.mScopeRequest.processParams.reportName.Replace(" ", "_")}_{tempdateUtc.ToString("yyyy-MM-dd_hh-mm-ss-tt")}";
+                reportName = $"{request.mScopeRequest.processParams.reportName.Replace(" ", "_")}_{callTime.ToString("yyyy-MM-dd_hh-mm-ss-tt")}";
             }
             return reportName;
         }

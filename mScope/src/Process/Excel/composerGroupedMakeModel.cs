@@ -104,21 +104,21 @@ namespace mScope.Process.Excel
             ExcelHelper.AddImage(ews, "mscope-banner.png", "Powered By RaldeNex");
 
             ExcelHelper.AddCustomTitle(ews, "Basic Information", row++, secondCol, firstCol);
-            var utcTime = request.callTimeStampLocalTimeZone.ToUniversalTime();
+            var callTime = request.callTimeStampLocalTimeZone.ToUniversalTime();
             string feeName = isLease ? "Acquisition Fee: " : "Lender Fee: ";
             // If the configured time zone is unknown or invalid, the timestamp stays in UTC.
             TimeZoneInfo timeZone;
             try
             {
                 timeZone = TimeZoneInfo.FindSystemTimeZoneById(request.processParams.Timezone);
-                utcTime = TimeZoneInfo.ConvertTimeFromUtc(utcTime, timeZone);
+                callTime = TimeZoneInfo.ConvertTimeFromUtc(callTime, timeZone);
             }
             catch (Exception)
             {
                 timeZone = TimeZoneInfo.Utc;//default to UTC
             }
 
-            ExcelHelper.AddCustomCell(ews, new List<string> { "Prepared On: ", $"{utcTime.ToString("MM/dd/yyyy")} at {utcTime.ToShortTimeString()}" }, row++, firstCol);
+            ExcelHelper.AddCustomCell(ews, new List<string> { "Prepared On: ", $"{callTime.ToString("MM/dd/yyyy")} at {callTime.ToShortTimeString()}" }, row++, firstCol);
 
             // The title row gets its own border first. The border over the whole box is added once
             // all its rows are written.
